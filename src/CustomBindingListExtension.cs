@@ -9,9 +9,9 @@ namespace SELVEREN.Core
             // so callers must check for null.
             if (list == null || list.RemovedItems == null || list.RemovedItems.Count == 0) return null;
             var retList = new List<int>();
-            // Collects the ids of the items still in the list, not of the removed ones; each id
-            // property must hold a boxed int or the cast throws.
-            foreach (var item in list)
+            // Collects the ids of the removed items; each id property must hold a boxed int or the
+            // cast throws.
+            foreach (var item in list.RemovedItems)
             {
                 retList.Add((int)item.GetPropertyValue(IdFieldName));
             }

@@ -31,9 +31,8 @@ namespace SELVEREN.Core.Models
         public Language Language
         {
             get {
-                // Compares the exact culture name, so regional names such as "ar-SA" or "en-US"
-                // give None.
-                switch (System.Threading.Thread.CurrentThread.CurrentCulture.Name)
+                // Compares the culture's two-letter language name, so "ar-SA" gives Arabic.
+                switch (System.Threading.Thread.CurrentThread.CurrentCulture.TwoLetterISOLanguageName)
                 {
                     case "ar":
                         return Language.Arabic;
