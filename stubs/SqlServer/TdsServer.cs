@@ -71,7 +71,7 @@ namespace SqlServerStandIn
             { @"^INSERT (?!INTO)", "INSERT INTO " },
             { @"^DELETE (?!FROM)", "DELETE FROM " },
             // A batch may hold several statements, each on new lines, without a ';' between them.
-            { @"(?<=\S)\s*\n(?=(SELECT|INSERT|UPDATE|DELETE|CREATE|ALTER|DROP)\b)", ";\n" },
+            { @"(?<=\S)\s*\n(?=(SELECT|INSERT|UPDATE|DELETE)\b)", ";\n" },
             { @"^IF (.+?) SELECT 1 ELSE .*", "SELECT CASE WHEN $1 THEN 1 ELSE 0 END" },
             { @"INFORMATION_SCHEMA\.TABLES", "(SELECT 'dbo' AS TABLE_SCHEMA, name AS TABLE_NAME, 'BASE TABLE' AS TABLE_TYPE FROM sqlite_master WHERE type = 'table')" },
             { @"(\w+\.TABLE_SCHEMA) \+ '\.' \+ (\w+\.TABLE_NAME)", "$1 || '.' || $2" },
@@ -134,7 +134,6 @@ namespace SqlServerStandIn
                 {
                     if (type == 0x12) PreLogin();
                     else if (type == 0x10) Login();
-                    else if (type == 0x06) Done(0x20, 0);
                     else
                     {
                         // SQL batch, RPC and transaction manager requests start with ALL_HEADERS.

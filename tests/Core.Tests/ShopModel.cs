@@ -60,16 +60,11 @@ namespace Shop
         {
             SetProviderFactory("System.Data.SqlClient", SqlClientFactory.Instance);
             SetProviderServices("System.Data.SqlClient", SqlProviderServices.Instance);
-            SetDefaultConnectionFactory(new SqlConnectionFactory());
         }
     }
 
     public class ShopMigrations : DbMigrationsConfiguration<ShopContext>
     {
-        public ShopMigrations()
-        {
-            MigrationsNamespace = typeof(InitialShop).Namespace;
-        }
     }
 
     /// <summary>
