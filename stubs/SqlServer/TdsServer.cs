@@ -211,7 +211,8 @@ namespace SqlServerStandIn
                 Error(18456, "Login failed: only SQL Server logins are served.", 14);
                 return;
             }
-            var database = Field(68).Length > 0 ? Field(68) : "master";
+            var database = Field(68);
+            if (database.Length == 0) database = "master";
             db = new SqliteConnection("Data Source=" + Path.Combine(dataFolder, database + ".db"));
             db.Open();
             // What is asked of the server itself: SQL Server's engine edition 3, and which

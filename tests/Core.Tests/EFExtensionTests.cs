@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Data;
 using System.Data.Entity;
 using System.Data.Entity.Infrastructure;
@@ -29,11 +28,6 @@ namespace Core.Tests
     public class EFExtensionTests : IClassFixture<ShopDatabase>
     {
         private readonly SqlHelper storage = Global.Storage;
-
-        private static Dictionary<string, object> Pars(string name, object value)
-        {
-            return new Dictionary<string, object> { [name] = value };
-        }
 
         [Fact]
         public void Migrate_CreatesTheTablesOncePerProcess()
@@ -77,9 +71,9 @@ namespace Core.Tests
         [Fact]
         public void SyncDeleteAndSyncAddUpdate_SaveExactlyTheListsChanges()
         {
-            var orderId = storage.Insert("INSERT INTO Orders (Customer) VALUES (@Customer)", Pars("Customer", "Ali"));
+            var orderId = storage.Insert("INSERT INTO Orders (Customer) VALUES (@Customer)", StandIn.Pars(("Customer", "Ali")));
             foreach (var product in new[] { "kept", "changed", "removed", "deleted" })
-                storage.Insert("INSERT INTO OrderLines (OrderId, Product, Price) VALUES (" + orderId + ", @Product, 1)", Pars("Product", product));
+                storage.Insert("INSERT INTO OrderLines (OrderId, Product, Price) VALUES (" + orderId + ", @Product, 1)", StandIn.Pars(("Product", product)));
 
             using (var context = new ShopContext())
             {
@@ -103,9 +97,9 @@ namespace Core.Tests
                 order.Lines.ClearCache();
             }
 
-            var rows = storage.GetDataTable("SELECT Product, Price FROM OrderLines WHERE OrderId = @OrderId ORDER BY Id", Pars("OrderId", orderId));
+            var rows = storage.GetDataTable("SELECT Product, Price FROM OrderLines WHERE OrderId = @OrderId ORDER BY Id", StandIn.Pars(("OrderId", orderId)));
             Assert.Equal(new[] { ("kept", 1m), ("changed", 2.5m), ("new", 3m) }, rows.Rows.Cast<DataRow>().Select(r => ((string)r[0], (decimal)r[1])));
-            Assert.Equal("Sara", storage.GetObject("SELECT Customer FROM Orders WHERE Id = @Id", Pars("Id", orderId)));
+            Assert.Equal("Sara", storage.GetObject("SELECT Customer FROM Orders WHERE Id = @Id", StandIn.Pars(("Id", orderId))));
         }
 
         [Fact]

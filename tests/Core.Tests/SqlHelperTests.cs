@@ -20,9 +20,17 @@ namespace Core.Tests
         /// <summary>
         /// A new, empty database on the stand-in, reached with a SQL login.
         /// </summary>
-        public static ConnectionStringInfo NewDatabase(bool isSqlAuth = true)
+        public static ConnectionStringInfo NewDatabase()
         {
-            return new ConnectionStringInfo(isSqlAuth, "127.0.0.1," + Server.Port, "Db" + Guid.NewGuid().ToString("N"), "sa", "any");
+            return new ConnectionStringInfo(true, "127.0.0.1," + Server.Port, "Db" + Guid.NewGuid().ToString("N"), "sa", "any");
+        }
+
+        /// <summary>
+        /// Query parameters as SqlHelper takes them.
+        /// </summary>
+        public static Dictionary<string, object> Pars(params (string Name, object Value)[] pars)
+        {
+            return pars.ToDictionary(p => p.Name, p => p.Value);
         }
     }
 
@@ -35,14 +43,9 @@ namespace Core.Tests
             sql.Update("CREATE TABLE Customer (Id INTEGER PRIMARY KEY, Name nvarchar(50), Mobile nvarchar(20))");
         }
 
-        private static Dictionary<string, object> Pars(params (string Name, object Value)[] pars)
-        {
-            return pars.ToDictionary(p => p.Name, p => p.Value);
-        }
-
         private int AddCustomer(string name)
         {
-            return sql.Insert("INSERT INTO Customer (Name, Mobile) VALUES (@Name, @Mobile)", Pars(("Name", name), ("Mobile", null)));
+            return sql.Insert("INSERT INTO Customer (Name, Mobile) VALUES (@Name, @Mobile)", StandIn.Pars(("Name", name), ("Mobile", null)));
         }
 
         [Fact]
@@ -56,8 +59,8 @@ namespace Core.Tests
         public void GetObject_ReadsAScalarOrNullWithoutARow()
         {
             var id = AddCustomer("Ali");
-            Assert.Equal("Ali", sql.GetObject("SELECT Name FROM Customer WHERE Id = @Id", Pars(("Id", id)), 5));
-            Assert.Null(sql.GetObject("SELECT Name FROM Customer WHERE Id = @Id", Pars(("Id", id + 1))));
+            Assert.Equal("Ali", sql.GetObject("SELECT Name FROM Customer WHERE Id = @Id", StandIn.Pars(("Id", id)), 5));
+            Assert.Null(sql.GetObject("SELECT Name FROM Customer WHERE Id = @Id", StandIn.Pars(("Id", id + 1))));
         }
 
         [Fact]
@@ -69,7 +72,7 @@ namespace Core.Tests
             Assert.Equal(new object[] { 1, "Ali", DBNull.Value }, table.Rows[0].ItemArray);
             Assert.Equal(2, table.Rows.Count);
 
-            var named = sql.GetDataTableWithSpecifyTableName("SELECT Name FROM Customer WHERE Id = @Id", Pars(("Id", 2)), tableName: "Customers");
+            var named = sql.GetDataTableWithSpecifyTableName("SELECT Name FROM Customer WHERE Id = @Id", StandIn.Pars(("Id", 2)), tableName: "Customers");
             Assert.Equal("Customers", named.TableName);
             Assert.Equal("Sara", Assert.Single(named.Rows.Cast<DataRow>())["Name"]);
         }
@@ -79,8 +82,8 @@ namespace Core.Tests
         {
             var id = AddCustomer("Ali");
             var query = "UPDATE Customer SET Mobile = @Mobile WHERE Id = @Id";
-            Assert.Equal(1, sql.Update(query, Pars(("Mobile", "0555"), ("Id", id))));
-            Assert.Equal(0, sql.Update(query, Pars(("Mobile", "0555"), ("Id", id + 1)), 5));
+            Assert.Equal(1, sql.Update(query, StandIn.Pars(("Mobile", "0555"), ("Id", id))));
+            Assert.Equal(0, sql.Update(query, StandIn.Pars(("Mobile", "0555"), ("Id", id + 1)), 5));
             Assert.Equal("0555", sql.GetObject("SELECT Mobile FROM Customer"));
         }
 
@@ -94,7 +97,7 @@ namespace Core.Tests
             sql.FillDataSet("SELECT Name FROM Customer", "Customer", data);
             Assert.Single(data.Tables["Customer"].Rows);
 
-            sql.FillDataSet("SELECT Name FROM Customer WHERE Name = @Name", "Customer", data, Pars(("Name", "Ali")), NotClearBeforeFill: true);
+            sql.FillDataSet("SELECT Name FROM Customer WHERE Name = @Name", "Customer", data, StandIn.Pars(("Name", "Ali")), NotClearBeforeFill: true);
             Assert.Equal(2, data.Tables["Customer"].Rows.Count);
 
             Assert.Throws<NullReferenceException>(() => sql.FillDataSet("SELECT Name FROM Customer", "Missing", new DataSet()));
@@ -139,7 +142,7 @@ namespace Core.Tests
         public void BadStatement_RaisesSqlException()
         {
             Assert.Throws<SqlException>(() => sql.GetObject("SELECT Missing FROM Customer"));
-            Assert.Throws<SqlException>(() => sql.Update("UPDATE Nowhere SET Name = @Name", Pars(("Name", "Ali"))));
+            Assert.Throws<SqlException>(() => sql.Update("UPDATE Nowhere SET Name = @Name", StandIn.Pars(("Name", "Ali"))));
         }
     }
 }
