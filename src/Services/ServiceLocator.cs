@@ -26,8 +26,8 @@ namespace SELVEREN.Core.Services
         {
             get
             {
-                // Locking on every read makes creation happen once even with several threads,
-                // though the registry dictionaries themselves are not locked.
+                // Locking on every read makes creation happen once even with several threads; Get
+                // and TryGet take the same lock.
                 lock (TheLock)
                 {
                     if (_instance == null)
@@ -39,8 +39,8 @@ namespace SELVEREN.Core.Services
             }
         }
 
-        public T Get<T>() => _Get<T>();
-        public T TryGet<T>() => _Get<T>(true);
+        public T Get<T>() { lock (TheLock) return _Get<T>(); }
+        public T TryGet<T>() { lock (TheLock) return _Get<T>(true); }
 
         private T _Get<T>(bool allowNotExist = false)
         {
@@ -85,8 +85,9 @@ namespace SELVEREN.Core.Services
         public void Register<T1, T2>(bool allowReassignment=false)
         {
             // Without allowReassignment a second registration of the same type throws from
-            // Dictionary.Add.
+            // Dictionary.Add; with it, an instance already created from the old one is dropped.
             if (allowReassignment && servicesType.ContainsKey(typeof(T1))) servicesType.Remove(typeof(T1));
+            if (allowReassignment) instantiatedServices.Remove(typeof(T1));
             servicesType.Add(typeof(T1), typeof(T2));
         }
         public void Register<T>(T obj, bool allowReassignment = false)

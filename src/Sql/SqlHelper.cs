@@ -24,9 +24,8 @@ namespace SELVEREN.Core.Sql
             this.UserPassword = UserPassword;
             this.DataBaseName = DataBaseName;
 
-            // Values are joined as they are, so a password containing ';' breaks the resulting
-            // string.
-            var sqlAuth = ";User Id=" + UserName + ";Password=" + UserPassword;
+            // The builder quotes a user name or password that holds ';' or quotes.
+            var sqlAuth = ";" + new System.Data.Common.DbConnectionStringBuilder { ["User Id"] = UserName, ["Password"] = UserPassword }.ConnectionString;
             var intSec = ";Integrated Security=True";
             // MARS lets one connection run several open readers at once, which Entity Framework
             // lazy loading can need.
@@ -73,9 +72,8 @@ namespace SELVEREN.Core.Sql
         public object GetObject(string Query, Dictionary<string, object> Pars = null, int? TimeOut = null)
         {
     
-           // Each call opens its own connection and closes it only if the command succeeds; when
-           // it throws, the connection stays open until it is collected.
-           var con = new SqlConnection(CSInfo.ConnectionString);
+           // Each call opens its own connection, released to the pool even when the command throws.
+           using var con = new SqlConnection(CSInfo.ConnectionString);
 
             if (con.State == ConnectionState.Closed)
                 con.Open();
@@ -121,7 +119,7 @@ namespace SELVEREN.Core.Sql
         private DataTable GetDataTable(string Query, Dictionary<string, object> Pars = null, int? TimeOut = null, string tableName = null)
         {
     
-            var con = new SqlConnection(CSInfo.ConnectionString);
+            using var con = new SqlConnection(CSInfo.ConnectionString);
 
             if (con.State == ConnectionState.Closed)
                 con.Open();
@@ -140,7 +138,8 @@ namespace SELVEREN.Core.Sql
                 dt = new DataTable(tableName);
 
             // Loading the whole result reads all rows before the connection is closed.
-            dt.Load(SqlCommand.ExecuteReader());
+            using var reader = SqlCommand.ExecuteReader();
+            dt.Load(reader);
 
             con.Close();
 
@@ -185,11 +184,11 @@ namespace SELVEREN.Core.Sql
         {
             
            
-                var con = new SqlConnection(CSInfo.ConnectionString);
+                using var con = new SqlConnection(CSInfo.ConnectionString);
                 if (con.State == ConnectionState.Closed)
                     con.Open();
                 // Appends a scope_identity query so the new identity value is returned from the
-                // same batch; the cast fails when the table has no identity column.
+                // same batch; it is NULL, and 0 is returned, when the table has no identity column.
                 SqlCommand SqlCommand = new SqlCommand(Query + ";SELECT CAST(scope_identity() AS int)", con);
                 SqlCommand.CommandType = CommandType.Text;
 
@@ -198,7 +197,7 @@ namespace SELVEREN.Core.Sql
                 var result = SqlCommand.ExecuteScalar();
                    con.Close();
 
-                return (int)result;
+                return result == DBNull.Value ? 0 : (int)result;
         }
 
         /// <summary>
@@ -219,7 +218,7 @@ namespace SELVEREN.Core.Sql
         public int Update(string Query, Dictionary<string, object> Pars = null, int? TimeOut = null)
         {
            
-                var con = new SqlConnection(CSInfo.ConnectionString);
+                using var con = new SqlConnection(CSInfo.ConnectionString);
                 if (con.State == ConnectionState.Closed)
                     con.Open();
                 SqlCommand SqlCommand = new SqlCommand(Query, con);
@@ -243,7 +242,7 @@ namespace SELVEREN.Core.Sql
         Pars = null, bool NotClearBeforeFill = false, int? TimeOut = null)
         {
         
-                var con = new SqlConnection(CSInfo.ConnectionString);
+                using var con = new SqlConnection(CSInfo.ConnectionString);
                 if (con.State == ConnectionState.Closed)
                     con.Open();
                 SqlCommand SqlCommand = new SqlCommand(Query, con);
@@ -252,10 +251,9 @@ namespace SELVEREN.Core.Sql
 
                 if (Pars != null) GetSQLParamtersFromObjDic(ref SqlCommand, ref Pars);
 
-                var fill = new SqlDataAdapter(SqlCommand);
-                // The DataSet must already contain a table with this name, or the indexer returns
-                // null and Clear throws.
-                if (!NotClearBeforeFill) DataSet.Tables[TableName].Clear();
+                using var fill = new SqlDataAdapter(SqlCommand);
+                // A table not yet in the DataSet has nothing to clear; Fill adds it.
+                if (!NotClearBeforeFill) DataSet.Tables[TableName]?.Clear();
                 fill.Fill(DataSet, TableName);
 
               

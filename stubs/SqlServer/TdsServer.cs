@@ -61,9 +61,10 @@ namespace SqlServerStandIn
         /// </summary>
         private static readonly string[,] Rewrites =
         {
-            { @"scope_identity\(\)", "last_insert_rowid()" },
             { @"@@ROWCOUNT", "changes()" },
             { @"\[dbo\]\.", "" },
+            // The identity of the batch's insert, or NULL when its table has no identity column.
+            { @"^(INSERT (?:INTO )?\[?(\w+)\]?[\s\S]*?)scope_identity\(\)", "$1(SELECT last_insert_rowid() FROM pragma_table_info('$2') WHERE pk = 1 AND type LIKE 'integer')" },
             { @"(?<![\w'])N'", "'" },
             { @"\b0x([0-9A-F]+)", "X'$1'" },
             { @"\(max\)", "" },

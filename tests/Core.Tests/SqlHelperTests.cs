@@ -53,6 +53,10 @@ namespace Core.Tests
         {
             Assert.Equal(1, AddCustomer("Ali"));
             Assert.Equal(2, AddCustomer("Sara"));
+
+            sql.Update("CREATE TABLE Note (Text nvarchar(50))");
+            Assert.Equal(0, sql.Insert("INSERT INTO Note (Text) VALUES (@Text)", StandIn.Pars(("Text", "Call back"))));
+            Assert.Equal("Call back", sql.GetObject("SELECT Text FROM Note"));
         }
 
         [Fact]
@@ -100,7 +104,9 @@ namespace Core.Tests
             sql.FillDataSet("SELECT Name FROM Customer WHERE Name = @Name", "Customer", data, StandIn.Pars(("Name", "Ali")), NotClearBeforeFill: true);
             Assert.Equal(2, data.Tables["Customer"].Rows.Count);
 
-            Assert.Throws<NullReferenceException>(() => sql.FillDataSet("SELECT Name FROM Customer", "Missing", new DataSet()));
+            var fresh = new DataSet();
+            sql.FillDataSet("SELECT Name FROM Customer", "Customer", fresh);
+            Assert.Single(fresh.Tables["Customer"].Rows);
         }
 
         [Fact]
@@ -139,10 +145,25 @@ namespace Core.Tests
         }
 
         [Fact]
-        public void BadStatement_RaisesSqlException()
+        public void BadStatement_RaisesSqlExceptionAndReleasesTheConnection()
         {
-            Assert.Throws<SqlException>(() => sql.GetObject("SELECT Missing FROM Customer"));
-            Assert.Throws<SqlException>(() => sql.Update("UPDATE Nowhere SET Name = @Name", StandIn.Pars(("Name", "Ali"))));
+            AssertFailsAndReleases(() => sql.GetObject("SELECT Missing FROM Customer"));
+            AssertFailsAndReleases(() => sql.GetDataTable("SELECT Missing FROM Customer"));
+            AssertFailsAndReleases(() => sql.Insert("INSERT INTO Nowhere (Name) VALUES (@Name)", StandIn.Pars(("Name", "Ali"))));
+            AssertFailsAndReleases(() => sql.Update("UPDATE Nowhere SET Name = @Name", StandIn.Pars(("Name", "Ali"))));
+            AssertFailsAndReleases(() => sql.FillDataSet("SELECT Missing FROM Customer", "Customer", new DataSet()));
+        }
+
+        /// <summary>
+        /// The failed call's connection must be back in the pool, so the next connection is the same one.
+        /// </summary>
+        private void AssertFailsAndReleases(Action call)
+        {
+            var failure = Assert.Throws<SqlException>(call);
+            using (var connection = sql.Connection())
+            {
+                Assert.Equal(failure.ClientConnectionId, connection.ClientConnectionId);
+            }
         }
     }
 }
