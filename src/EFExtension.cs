@@ -16,7 +16,7 @@ namespace SELVEREN.Core
         /// Holds the context keys already migrated in this process, so each configuration runs its
         /// check only once.
         /// </summary>
-        private static Dictionary<string, object> upadted = new Dictionary<string, object>();
+        private static Dictionary<string, object> updated = new Dictionary<string, object>();
 
         /// <summary>
         /// Make update if there is any migration pending
@@ -27,11 +27,11 @@ namespace SELVEREN.Core
             var key = configuration.ContextKey;
             // Because the key is added only after Update succeeds, a failed migration is tried
             // again on the next call.
-            if (upadted.ContainsKey(key)) return;
+            if (updated.ContainsKey(key)) return;
             var migrator = new DbMigrator(configuration);
             if (migrator.GetPendingMigrations().Any())
                 migrator.Update();
-            upadted.Add(key, null);
+            updated.Add(key, null);
         }
 
         /// <summary>

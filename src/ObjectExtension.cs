@@ -36,8 +36,8 @@ namespace SELVEREN.Core
         {
 
             // First throws when no readable property has this name.
-            var props = value.GetType().GetProperties().Where(w => w.CanRead && w.Name == propertyName).First();
-            return Nullable.GetUnderlyingType(props.PropertyType) != null;
+            var prop = value.GetType().GetProperties().Where(w => w.CanRead && w.Name == propertyName).First();
+            return Nullable.GetUnderlyingType(prop.PropertyType) != null;
         }
 
 
