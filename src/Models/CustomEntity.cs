@@ -89,7 +89,7 @@ namespace SELVEREN.Core.Models
                 {
 
                     var RemovedItems =
-                        (IList)((object)prop.GetValue(obj, null)).GetPropertyValue("RemovedItems");
+                        (IList)prop.GetValue(obj, null).GetPropertyValue("RemovedItems");
 
 
                     if (RemovedItems != null && RemovedItems.Count > 0)

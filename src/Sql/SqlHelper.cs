@@ -55,11 +55,9 @@ namespace SELVEREN.Core.Sql
             // Any string without integrated security is treated as SQL login authentication.
             var sqlAuth = ! sqlBuilder.IntegratedSecurity;
              
-            var csInfo=new ConnectionStringInfo(sqlAuth, sqlBuilder.DataSource,
+            this.CSInfo = new ConnectionStringInfo(sqlAuth, sqlBuilder.DataSource,
                 sqlBuilder.InitialCatalog, sqlAuth ? sqlBuilder.UserID : null
                 , sqlAuth ? sqlBuilder.Password : null);
-
-            this.CSInfo = csInfo;
 
         }
         /// <summary>
@@ -226,10 +224,9 @@ namespace SELVEREN.Core.Sql
                 if (TimeOut.HasValue) SqlCommand.CommandTimeout = (int)TimeOut;
 
                 if (Pars != null) GetSQLParamtersFromObjDic(ref SqlCommand, ref Pars);
-                int i = 0;
                 // Returns the rows affected, which is -1 for statements that report no count, and
                 // 0 when the WHERE clause matched nothing.
-                i = SqlCommand.ExecuteNonQuery();
+                int i = SqlCommand.ExecuteNonQuery();
                     con.Close();
                     return i;
             
@@ -267,7 +264,7 @@ namespace SELVEREN.Core.Sql
             foreach (var p in Pars)
             {
                 // Null values are sent as DBNull, because ADO.NET requires it for SQL NULL.
-                object pValue = (p.Value == null ) ? System.DBNull.Value as object : p.Value ;
+                object pValue = (p.Value == null ) ? System.DBNull.Value : p.Value ;
 
                 if (p.Value !=null && pValue.GetType()==typeof(DateTime))
                 {
@@ -280,7 +277,7 @@ namespace SELVEREN.Core.Sql
                 else
                 {
                     // AddWithValue infers the SQL type from the CLR value.
-                    SqlCommand.Parameters.AddWithValue(p.Key.ToString(), pValue);
+                    SqlCommand.Parameters.AddWithValue(p.Key, pValue);
                 }
             
             }
