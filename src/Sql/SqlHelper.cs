@@ -8,7 +8,7 @@ namespace SELVEREN.Core.Sql
     public class ConnectionStringInfo
     {
         /// <summary>
-        /// Is Intrgrated Sql Security
+        /// Uses a SQL login; otherwise Integrated Security
         /// </summary>
         public bool IsSqlAuth { get; private set; } = false;
         public string ServerName { get; private set; }
@@ -270,7 +270,7 @@ namespace SELVEREN.Core.Sql
                 {
                     // SQL datetime cannot hold dates before 1753, so earlier dates are sent as
                     // datetime2.
-                    SqlCommand.Parameters.Add(p.Key, pValue == null || (DateTime)pValue < new DateTime(1753, 1, 1)
+                    SqlCommand.Parameters.Add(p.Key, pValue == null || (DateTime)pValue < System.Data.SqlTypes.SqlDateTime.MinValue.Value
                         ? SqlDbType.DateTime2
                         : SqlDbType.DateTime).Value = pValue;
                 }
